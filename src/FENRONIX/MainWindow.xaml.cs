@@ -24,6 +24,9 @@ namespace FENRONIX
         private MainWindow.UpMessageBox upMessageBox;
         
         const string Caption = "OPM";
+        static readonly ushort CMD_PUSH_1310 = 0x1310;
+        static readonly ushort CMD_PUSH_1490 = 0x1490;
+        static readonly ushort CMD_PUSH_1550 = 0x1550;
         public static MainWindow gmainWindow = null;
         public delegate void UpdateUiDelegate();
          readonly UpdateUiDelegate _updateUiDelegate;
@@ -178,8 +181,8 @@ namespace FENRONIX
                 var cal = float.Parse(TbWaveA.Text);
 
                 var arr = new byte[100];
-                arr[0] = CMDS.CMD_PUSH_1310;
-                arr[1] = (byte) (CMDS.CMD_PUSH_1310 >> 8);
+                arr[0] = (byte) CMD_PUSH_1310;
+                arr[1] = (byte) (CMD_PUSH_1310 >> 8);
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)
                     portDecode.send_cmd(24, arr, 6);
@@ -202,8 +205,8 @@ namespace FENRONIX
             {
                 var cal = float.Parse(TbWaveB.Text);
                 var arr = new byte[100];
-                arr[0] = CMDS.CMD_PUSH_1490;
-                arr[1] = (byte) (CMDS.CMD_PUSH_1490 >> 8);
+                arr[0] = (byte) CMD_PUSH_1490;
+                arr[1] = (byte) (CMD_PUSH_1490 >> 8);
 
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)
@@ -227,8 +230,8 @@ namespace FENRONIX
             {
                 var cal = float.Parse(TbWaveC.Text);
                 var arr = new byte[100];
-                arr[0] = CMDS.CMD_PUSH_1550;
-                arr[1] = (byte) (CMDS.CMD_PUSH_1550 >> 8);
+                arr[0] = (byte) CMD_PUSH_1550;
+                arr[1] = (byte) (CMD_PUSH_1550 >> 8);
 
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)

@@ -83,7 +83,7 @@ namespace FENRONIX
 
         public void send_cmd(byte cmd, byte[] data, byte len)
         {
-            sendhead cmd_send;
+            sendhead cmd_send = new sendhead();
             UInt16 sum = 0;
 
             if(false == sys_port.IsOpen)

@@ -254,9 +254,9 @@ namespace GALVAVO
                         font.FontHeightInPoints = 11;
                         font.Boldweight = 700;
 
-                        HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
-                        cellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-                        cellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
+                        HSSFCellStyle columnCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+                        columnCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
+                        columnCellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
                         font.FontName = "Times New Roman";
                         headStyle.SetFont(font);
 
