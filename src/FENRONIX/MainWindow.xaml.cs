@@ -333,6 +333,7 @@ namespace FENRONIX
             Dispatcher.Invoke(new Action(() =>
             {
                 tbVersion.Text = ver;
+                tbProductNum.Text = prodNum;
                 cboCommonPower.ItemsSource = comPowerWaveCol;
                 cboCommonPower.SelectedIndex = 0;
             }));
@@ -759,6 +760,7 @@ namespace FENRONIX
                         }
                     }
                     _setThr = true;
+                    portDecode.send_cmd(18, txBuff, 48);
                     var time = 5000; //5000ms
                     while (_setThr && time > 0)
                     {
@@ -1357,7 +1359,23 @@ namespace FENRONIX
 
         private void Timer1Out(object source, ElapsedEventArgs e)
         {
-            if (_uploadData)
+            if (_updataLimit)
+            {
+                if (!_updataLimitState)
+                    return;
+                if (_updataLimitNumber > 10)
+                {
+                    _updataLimit = false;
+                    Dispatcher.Invoke(_updateUiDelegate);
+                    return;
+                }
+                _updataLimitState = false;
+                var arr = new byte[100];
+                arr[0] = _updataLimitNumber;
+                arr[1] = 0;
+                portDecode.send_cmd(14, arr, 2);
+            }
+            else if (_uploadData)
             {
                 byte[] data = BitConverter.GetBytes(_upDataIndex);
                 portDecode.send_cmd(26, data, 2);

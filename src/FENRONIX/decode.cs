@@ -194,7 +194,7 @@ namespace FENRONIX
 
                 if (rev_num >= 10)
                 {
-                    rev_pload.head = ((playload)ByteConvertHelper.Bytes2Object(rev_buf, typeof(playload))).head;//处理数据
+                    rev_pload.head = (sendhead)ByteConvertHelper.Bytes2Object(rev_buf, typeof(sendhead));//处理数据
                     if (rev_pload.head.head1 == 'J' && rev_pload.head.head2 == 'W' && rev_pload.head.checksum == add_sum(rev_buf, 8) && rev_pload.head.len >= 2)
                     {
                         if (rev_num < 10 + rev_pload.head.len)
