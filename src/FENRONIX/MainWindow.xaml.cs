@@ -1275,13 +1275,16 @@ namespace FENRONIX
                     case 2:
                         filedStr.Add("Resultado No");
                         filedStr.Add("Nombre");
-                        filedStr.Add("ONT:1310nm");
-                        filedStr.Add("OLT:1490nm");
-                        filedStr.Add("VIDEO:1550nm");
-                        filedStr.Add("Umbral No.");
-                        filedStr.Add("Nombre Umbral");
-                        filedStr.Add("Veredicto");
                         filedStr.Add("Fecha/Hora");
+                        filedStr.Add("Longitud de onda");
+                        filedStr.Add("Valor de referencia");
+                        filedStr.Add("Valor de potencia");
+                        filedStr.Add("Valor relativo");
+                        filedStr.Add("Empresa");
+                        filedStr.Add("Tipo de equipo");
+                        filedStr.Add("Número de serie");
+                        filedStr.Add("Operador");
+                        filedStr.Add("Observaciones");
                         break;
                         
                 }
