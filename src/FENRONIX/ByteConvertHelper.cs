@@ -12,9 +12,15 @@ namespace FENRONIX
             int size = Marshal.SizeOf(obj);
             byte[] bytes = new byte[size];
 
-            IntPtr arrPtr = Marshal.UnsafeAddrOfPinnedArrayElement(bytes, 0);
-
-            Marshal.StructureToPtr(obj, arrPtr, true);
+            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            try
+            {
+                Marshal.StructureToPtr(obj, handle.AddrOfPinnedObject(), true);
+            }
+            finally
+            {
+                handle.Free();
+            }
             return bytes;
         }
         /// <summary>
