@@ -127,9 +127,9 @@ namespace FENRONIX
                     foreach (XmlNode xnf in xn.ChildNodes)
                     {
 
-                        XmlElement xe = (XmlElement)xnf;//将子节点类型转换为XmlElement类型
+                        XmlElement xe = xnf as XmlElement;//将子节点类型转换为XmlElement类型,注释与文本节点为null
 
-                        if (xe.GetAttribute("key") == key)//如果属性为key的值,进入if
+                        if (xe != null && xe.GetAttribute("key") == key)//如果属性为key的值,进入if
                         {
                             xe.SetAttribute("key" , key);//修改key属性
                             xe.SetAttribute("value", value); //修改value属性  值
@@ -142,7 +142,7 @@ namespace FENRONIX
             }
             catch
             {
-
+                throw;
             }
 
         }

@@ -98,7 +98,8 @@ namespace GALVAVO
 
         public static HSSFWorkbook GetWorkBook(string templetPath)
         {
-            return new HSSFWorkbook(new FileStream(templetPath, FileMode.Open, FileAccess.Read));
+            using (FileStream fs = new FileStream(templetPath, FileMode.Open, FileAccess.Read))
+                return new HSSFWorkbook(fs);
         }
 
         private static HSSFSheet GetSheet(HSSFWorkbook workbook)
@@ -138,7 +139,7 @@ namespace GALVAVO
         {
             using (MemoryStream ms = new MemoryStream())
             {
-                using (FileStream fs = new FileStream(strFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))
                 {
                     workbook.Write(fs);
                     fs.Close();
@@ -217,6 +218,18 @@ namespace GALVAVO
                 }
             }
 
+            HSSFCellStyle cellStyle_2 = (HSSFCellStyle)workbook.CreateCellStyle();
+            cellStyle_2.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
+            HSSFFont font_2 = (HSSFFont)workbook.CreateFont();
+            font_2.FontHeightInPoints = 11;
+            font_2.FontName = "Times New Roman";
+
+            HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+            cellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
+            cellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
+
+            cellStyle_2.SetFont(font_2);
+
             int rowIndex = 0;
             foreach (DataRow row in dtSource.Rows)
             {
@@ -247,7 +260,7 @@ namespace GALVAVO
 
                     #region 列头及样式
                     {
-                        HSSFRow headerRow = (HSSFRow)sheet.CreateRow(0);
+                        HSSFRow headerRow = (HSSFRow)sheet.CreateRow(string.IsNullOrEmpty(strHeaderText) ? 0 : 1);
                         HSSFCellStyle headStyle = (HSSFCellStyle)workbook.CreateCellStyle();
                         headStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
                         HSSFFont font = (HSSFFont)workbook.CreateFont();
@@ -271,24 +284,13 @@ namespace GALVAVO
                     }
                     #endregion
 
-                    rowIndex = 1;
+                    rowIndex = string.IsNullOrEmpty(strHeaderText) ? 1 : 2;
                 }
                 #endregion
 
 
                 #region 填充内容
                 HSSFRow dataRow = (HSSFRow)sheet.CreateRow(rowIndex);
-                HSSFCellStyle cellStyle_2 = (HSSFCellStyle)workbook.CreateCellStyle();
-                cellStyle_2.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-                HSSFFont font_2 = (HSSFFont)workbook.CreateFont();
-                font_2.FontHeightInPoints = 11;
-                font_2.FontName = "Times New Roman";
-
-                HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
-                cellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-                cellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
-
-                cellStyle_2.SetFont(font_2);
 
                 foreach (DataColumn column in dtSource.Columns)
                 {
@@ -319,8 +321,8 @@ namespace GALVAVO
                         case "System.Int32":
                         case "System.Int64":
                         case "System.Byte":
-                            int intV = 0;
-                            int.TryParse(drValue, out intV);
+                            long intV = 0;
+                            long.TryParse(drValue, out intV);
                             newCell.SetCellValue(intV);
                             break;
                         case "System.Decimal"://浮点型
@@ -342,14 +344,12 @@ namespace GALVAVO
                 rowIndex++;
                 #endregion
             }
-            using (MemoryStream ms = new MemoryStream())
-            {
-                workbook.Write(ms);
-                ms.Flush();
-                ms.Position = 0;
+            MemoryStream ms = new MemoryStream();
+            workbook.Write(ms);
+            ms.Flush();
+            ms.Position = 0;
 
-                return ms;
-            }
+            return ms;
         }
 
         /// <summary>

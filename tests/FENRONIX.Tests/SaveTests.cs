@@ -9,6 +9,21 @@ namespace FENRONIX.Tests
 {
     public class SaveTests
     {
+        static NPOI.SS.UserModel.ISheet SaveAndOpen(DataTable table, string header)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xls");
+            try
+            {
+                ExcelHelper.DataTableToExcel(table, header, path);
+                using (var fs = File.OpenRead(path))
+                    return new HSSFWorkbook(fs).GetSheetAt(0);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         // Job 7: SaveData_Click hands the Data list to ExcelHelper.DataTableToExcel(table, "", path).
         [Fact]
         public void DataListIsSavedAsXlsWithColumnNamesThenRecords()
@@ -19,25 +34,24 @@ namespace FENRONIX.Tests
             table.Columns.Add("PowerValue");
             table.Rows.Add("1", "fiber-A", "-12.34");
             table.Rows.Add("2", "fiber-B", "-20.50");
-            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xls");
-            try
-            {
-                ExcelHelper.DataTableToExcel(table, "", path);
 
-                using (var fs = File.OpenRead(path))
-                {
-                    var sheet = new HSSFWorkbook(fs).GetSheetAt(0);
-                    Assert.Equal(2, sheet.LastRowNum);
-                    Assert.Equal("Number", sheet.GetRow(0).GetCell(0).StringCellValue);
-                    Assert.Equal("PowerValue", sheet.GetRow(0).GetCell(2).StringCellValue);
-                    Assert.Equal("fiber-A", sheet.GetRow(1).GetCell(1).StringCellValue);
-                    Assert.Equal("-20.50", sheet.GetRow(2).GetCell(2).StringCellValue);
-                }
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            var sheet = SaveAndOpen(table, "");
+            Assert.Equal(2, sheet.LastRowNum);
+            Assert.Equal("Number", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal("PowerValue", sheet.GetRow(0).GetCell(2).StringCellValue);
+            Assert.Equal("fiber-A", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Equal("-20.50", sheet.GetRow(2).GetCell(2).StringCellValue);
+
+            // A title keeps its own row above the column names.
+            sheet = SaveAndOpen(table, "Records");
+            Assert.Equal("Records", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal("Number", sheet.GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal("fiber-B", sheet.GetRow(3).GetCell(1).StringCellValue);
+
+            // Thousands of records stay within the xls limit of cell styles.
+            for (int i = 3; i <= 2500; i++)
+                table.Rows.Add(i.ToString(), "fiber", "-1.00");
+            Assert.Equal(2500, SaveAndOpen(table, "").LastRowNum);
         }
 
         static string ReadNode(string path, string node)
@@ -63,6 +77,11 @@ namespace FENRONIX.Tests
                 Assert.Equal("Li Wei", ReadNode(path, "Setting/UserOperator"));
                 Assert.Equal("2", ReadNode(path, "Setting/Language"));
                 Assert.Equal(ReadNode("Config.xml", "Setting/UserFilePath"), ReadNode(path, "Setting/UserFilePath"));
+
+                // The key/value/info form finds its element past a comment.
+                File.WriteAllText(path, "<Setting><!-- ports --><add key=\"Port\" value=\"COM1\" /></Setting>");
+                XmlHelper.Updata(path, "Setting", "Port", "COM3", "meter port");
+                Assert.Equal("COM3", ((XmlElement) XmlHelper.Loadpath(path).SelectSingleNode("Setting/add")).GetAttribute("value"));
 
                 string before = File.ReadAllText(path);
                 XmlHelper.Updata(path, "Setting/NoSuchNode", "x");
