@@ -444,19 +444,19 @@ namespace FENRONIX
                 for (int i = 0; i < 10; i++)
                 {
                     var sth = _thr[i, 10];
-                    var waveP1Min = _thr[i, 0];
-                    var waveP1Max = _thr[i, 1];
-                    var waveU1Min = _thr[i, 2];
-                    var waveP2Min = _thr[i, 3];
-                    var waveP2Max = _thr[i, 4];
-                    var waveU2Min = _thr[i, 5];
-                    var waveP3Min = _thr[i, 6];
-                    var waveP3Max = _thr[i, 7];
-                    var waveU3Min = _thr[i, 8];
+                    var waveP1Min = Convert.ToDouble(_thr[i, 0], CultureInfo.InvariantCulture);
+                    var waveP1Max = Convert.ToDouble(_thr[i, 1], CultureInfo.InvariantCulture);
+                    var waveU1Min = Convert.ToDouble(_thr[i, 2], CultureInfo.InvariantCulture);
+                    var waveP2Min = Convert.ToDouble(_thr[i, 3], CultureInfo.InvariantCulture);
+                    var waveP2Max = Convert.ToDouble(_thr[i, 4], CultureInfo.InvariantCulture);
+                    var waveU2Min = Convert.ToDouble(_thr[i, 5], CultureInfo.InvariantCulture);
+                    var waveP3Min = Convert.ToDouble(_thr[i, 6], CultureInfo.InvariantCulture);
+                    var waveP3Max = Convert.ToDouble(_thr[i, 7], CultureInfo.InvariantCulture);
+                    var waveU3Min = Convert.ToDouble(_thr[i, 8], CultureInfo.InvariantCulture);
                     if (threadid.ToString().Equals(sth))
                     {
                         threNum = threadid.ToString(); //记录阈值序号
-                        threName = _thr[(threadid - 1), 11];
+                        threName = _thr[i, 11];
 
                         if (dWave1Value >= Convert.ToDouble(waveP1Max) && dWave1Value < Convert.ToDouble(waveP1Min))
                         {
@@ -522,9 +522,9 @@ namespace FENRONIX
                     }
                 }
 
-                var wave1TestRes = string.Format("{0} ({1})", dWave1Value, bPass[0]);
-                var wave2TestRes = string.Format("{0} ({1})", _val1490, bPass[1]);
-                var wave3TestRes = string.Format("{0} ({1})", _val1550, bPass[2]);
+                var wave1TestRes = bPass.Count == 0 ? dWave1Value.ToString() : string.Format("{0} ({1})", dWave1Value, bPass[0]);
+                var wave2TestRes = bPass.Count == 0 ? _val1490.ToString() : string.Format("{0} ({1})", _val1490, bPass[1]);
+                var wave3TestRes = bPass.Count == 0 ? _val1550.ToString() : string.Format("{0} ({1})", _val1550, bPass[2]);
 
 
                 Dispatcher.Invoke(new Action(() =>
@@ -641,6 +641,7 @@ namespace FENRONIX
             }
             catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, Caption, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -750,7 +751,7 @@ namespace FENRONIX
                     {
                         try
                         {
-                            waveDatas[j] = Convert.ToSingle(dtThre.Rows[i][j + 2]);
+                            waveDatas[j] = Convert.ToSingle(dtThre.Rows[i][j + 2], CultureInfo.InvariantCulture);
                             Array.Copy(BitConverter.GetBytes(waveDatas[j]), 0, txBuff, 12 + j * 4, 4);
                         }
                         catch (FormatException ex)
@@ -767,6 +768,8 @@ namespace FENRONIX
                         time -= 10;
                         Thread.Sleep(10);
                     }
+                    if (_setThr)
+                        break;
 
                     Dispatcher.Invoke(new Action(() => { gmainWindow.PrgressDn.Value++; }));
                 }
@@ -778,7 +781,7 @@ namespace FENRONIX
             
             Dispatcher.Invoke(new Action(() =>
             {
-                System.Windows.MessageBox.Show(msgSetSuccess, Caption);
+                System.Windows.MessageBox.Show(_setThr ? sSaveFail : msgSetSuccess, Caption);
                 of.ProgressScanValue = 0;
                 gmainWindow.PrgressDn.Value = 0;
             }));
@@ -1102,7 +1105,7 @@ namespace FENRONIX
             {
                 SaveUserSet();
             }
-            catch (FormatException ex)
+            catch (Exception ex)
             {
                 System.Windows.MessageBox.Show(ex.Message, Caption, MessageBoxButton.OK);
             }
@@ -1155,17 +1158,24 @@ namespace FENRONIX
                 return;
             var arr = new byte[256];
             String DateTimeStr = tbSetDateTime.Text;
-            byte Year =    Convert.ToByte(DateTimeStr.Substring(2, 2));
-            byte Month =   Convert.ToByte(DateTimeStr.Substring(4, 2));
-            byte Day =     Convert.ToByte(DateTimeStr.Substring(6, 2));
-            byte Hour =    Convert.ToByte(DateTimeStr.Substring(9,2));
-            byte Minute =  Convert.ToByte(DateTimeStr.Substring(12, 2));
-            arr[0] = Year;
-            arr[1] = Month;
-            arr[2] = Day;
-            arr[3] = Hour;
-            arr[4] = Minute;
-            portDecode.send_cmd(25, arr, 5);
+            try
+            {
+                byte Year =    Convert.ToByte(DateTimeStr.Substring(2, 2));
+                byte Month =   Convert.ToByte(DateTimeStr.Substring(4, 2));
+                byte Day =     Convert.ToByte(DateTimeStr.Substring(6, 2));
+                byte Hour =    Convert.ToByte(DateTimeStr.Substring(9,2));
+                byte Minute =  Convert.ToByte(DateTimeStr.Substring(12, 2));
+                arr[0] = Year;
+                arr[1] = Month;
+                arr[2] = Day;
+                arr[3] = Hour;
+                arr[4] = Minute;
+                portDecode.send_cmd(25, arr, 5);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message, Caption, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void cmd_set_time(byte[] arg, byte addr)
@@ -1178,21 +1188,23 @@ namespace FENRONIX
 
         private void DPort_Tick(object sender, EventArgs e)
         {
-            RegistryKey keyCom = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Hardware\\DeviceMap\\SerialComm");
-            if (keyCom == null)
-                return;
-            
-
-            var strSerialPortName = keyCom.GetValueNames();
-            if (MySerialPorts.Items.Count == strSerialPortName.Length)
-                return;
-            MySerialPorts.Items.Clear();
-            
-
-            foreach (string sName in strSerialPortName)
+            using (RegistryKey keyCom = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Hardware\\DeviceMap\\SerialComm"))
             {
-                string strSerialPortDeviceName = (string)keyCom.GetValue(sName);
-                MySerialPorts.Items.Add(strSerialPortDeviceName);
+                if (keyCom == null)
+                    return;
+            
+
+                var strSerialPortName = keyCom.GetValueNames();
+                if (MySerialPorts.Items.Count == strSerialPortName.Length)
+                    return;
+                MySerialPorts.Items.Clear();
+            
+
+                foreach (string sName in strSerialPortName)
+                {
+                    string strSerialPortDeviceName = (string)keyCom.GetValue(sName);
+                    MySerialPorts.Items.Add(strSerialPortDeviceName);
+                }
             }
         }
 
@@ -1338,7 +1350,7 @@ namespace FENRONIX
                 iIndex += 4;
                 Int16 iWavelengthIndex = BitConverter.ToInt16(arg, iIndex);
                 iIndex += 2;
-                string sDateTimes = "20" + arg[iIndex].ToString() + arg[iIndex + 1].ToString() + arg[iIndex + 2].ToString() + " " + arg[iIndex + 3].ToString() + ":" + arg[iIndex + 4].ToString();
+                string sDateTimes = "20" + arg[iIndex].ToString("D2") + arg[iIndex + 1].ToString("D2") + arg[iIndex + 2].ToString("D2") + " " + arg[iIndex + 3].ToString("D2") + ":" + arg[iIndex + 4].ToString("D2");
                 iIndex += 5;
                 string sDataName = System.Text.Encoding.ASCII.GetString(arg, iIndex, 8);
                 Dispatcher.Invoke(new Action(() =>
@@ -1463,8 +1475,8 @@ namespace FENRONIX
             dtData.Rows.RemoveAt(Convert.ToInt32(val)- 1);
 
             var arr = new byte[100];
-            arr[0] = (byte) (Convert.ToByte(val) - 1);
-            arr[1] = 0;
+            arr[0] = (byte) (Convert.ToInt32(val) - 1);
+            arr[1] = (byte) ((Convert.ToInt32(val) - 1) >> 8);
             portDecode.send_cmd(5, arr, 2);
 
             for (int i = 0; i < dtData.Rows.Count; i++)
