@@ -82,6 +82,7 @@ namespace FENRONIX.Tests
                 File.WriteAllText(path, "<Setting><!-- ports --><add key=\"Port\" value=\"COM1\" /></Setting>");
                 XmlHelper.Updata(path, "Setting", "Port", "COM3", "meter port");
                 Assert.Equal("COM3", ((XmlElement) XmlHelper.Loadpath(path).SelectSingleNode("Setting/add")).GetAttribute("value"));
+                Assert.Throws<FileNotFoundException>(() => XmlHelper.Updata(path + ".missing", "Setting", "Port", "COM3", ""));
 
                 string before = File.ReadAllText(path);
                 XmlHelper.Updata(path, "Setting/NoSuchNode", "x");
