@@ -8,7 +8,6 @@ using System.Windows.Forms;
 
 namespace FENRONIX
 {
-	#region inc_1
 	/// <summary>
 	/// Codes are implicit and count up from 0, so CMD_ZERO is 10. Inserting or reordering members
 	/// shifts every later code.
@@ -58,7 +57,6 @@ namespace FENRONIX
 		
 		CMD_Change_OPM_WAVE,
 	}
-	#endregion
 
 	public struct buffer
 	{

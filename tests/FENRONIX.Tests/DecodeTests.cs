@@ -61,7 +61,7 @@ namespace FENRONIX.Tests
             }
         }
 
-        // Job 3: the live readings that cmd_read_dbm shows.
+        // The live readings that cmd_read_dbm shows.
         [Fact]
         public void ReadingsFrameReachesItsHandlerWithTheFloats()
         {
@@ -85,7 +85,7 @@ namespace FENRONIX.Tests
             Assert.Equal(1310, BitConverter.ToInt16(answer.Arg, 18));
         }
 
-        // Job 8: one threshold, as cmd_readthr reads it (SN, name, nine floats from byte 12).
+        // One threshold, as cmd_readthr reads it (SN, name, nine floats from byte 12).
         [Fact]
         public void ThresholdAnswerReachesItsHandlerIntact()
         {
@@ -100,7 +100,7 @@ namespace FENRONIX.Tests
             Assert.Equal(data, new ArraySegment<byte>(answer.Arg, 0, 48));
         }
 
-        // Job 4: the upload ends with an empty record.
+        // The upload ends with an empty record.
         [Fact]
         public void EmptyUploadAnswerReachesItsHandlerAsNull()
         {
@@ -113,7 +113,7 @@ namespace FENRONIX.Tests
             Assert.Null(answer.Arg);
         }
 
-        // Job 2: MainWindow hangs cmd_link and the address message on CMD_LINK.
+        // MainWindow hangs cmd_link and the address message on CMD_LINK.
         [Fact]
         public void BothHandlersOfTheLinkAnswerRun()
         {

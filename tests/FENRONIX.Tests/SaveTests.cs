@@ -24,7 +24,7 @@ namespace FENRONIX.Tests
             }
         }
 
-        // Job 7: SaveData_Click hands the Data list to ExcelHelper.DataTableToExcel(table, "", path).
+        // SaveData_Click hands the Data list to ExcelHelper.DataTableToExcel(table, "", path).
         [Fact]
         public void DataListIsSavedAsXlsWithColumnNamesThenRecords()
         {
@@ -62,7 +62,7 @@ namespace FENRONIX.Tests
             return xn == null ? null : xn.InnerText;
         }
 
-        // Job 20: SaveUserSet writes each setting with XmlHelper.Updata into Config.xml.
+        // SaveUserSet writes each setting with XmlHelper.Updata into Config.xml.
         [Fact]
         public void SettingsAreSavedIntoACopyOfTheShippedConfig()
         {
