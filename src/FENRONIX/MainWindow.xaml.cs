@@ -167,7 +167,7 @@ namespace FENRONIX
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            portDecode.send_cmd(10, null, 0);
+            portDecode.send_cmd((byte) CMDS.CMD_ZERO, null, 0);
         }
 
         private void CalibrationWave1_Click(object sender, RoutedEventArgs e)
@@ -185,9 +185,9 @@ namespace FENRONIX
                 arr[1] = (byte) (CMD_PUSH_1310 >> 8);
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)
-                    portDecode.send_cmd(24, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL, arr, 6);
                 else
-                    portDecode.send_cmd(2, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL_USR, arr, 6);
             }
             catch (FormatException ex)
             {
@@ -210,9 +210,9 @@ namespace FENRONIX
 
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)
-                    portDecode.send_cmd(24, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL, arr, 6);
                 else
-                    portDecode.send_cmd(2, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL_USR, arr, 6);
             }
             catch (FormatException ex)
             {
@@ -236,12 +236,12 @@ namespace FENRONIX
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
                 if (bFactoryMode)
                 {
-                    portDecode.send_cmd(24, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL, arr, 6);
                     SetAddr.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    portDecode.send_cmd(2, arr, 6);
+                    portDecode.send_cmd((byte) CMDS.CMD_CAL_USR, arr, 6);
                     SetAddr.Visibility = Visibility.Visible;
                 }
             }
@@ -262,7 +262,7 @@ namespace FENRONIX
             byte[] arr = new byte[100];
             arr[0] = 0xff;
             arr[1] = 0xff;
-            portDecode.send_cmd(5, arr, 2);
+            portDecode.send_cmd((byte) CMDS.CMD_DEL, arr, 2);
         }
 
         private void ClearValue(object sender, RoutedEventArgs e)
@@ -304,7 +304,7 @@ namespace FENRONIX
             arr[2] = Day;
             arr[3] = Hour;
             arr[4] = Minute;
-            portDecode.send_cmd(25, arr, 5);
+            portDecode.send_cmd((byte) CMDS.CMD_SET_TIME, arr, 5);
         }
 
         private void cmd_link(byte[] arg, byte addr)
@@ -601,7 +601,7 @@ namespace FENRONIX
                 arr[0] = (byte) index;
                 arr[1] = 0;
                 ByteConvertHelper.Object2Bytes(cal).CopyTo(arr, 2);
-                portDecode.send_cmd(3, arr, 6);
+                portDecode.send_cmd((byte) CMDS.CMD_CAL_OPM, arr, 6);
             }
             catch (FormatException ex)
             {
@@ -627,7 +627,7 @@ namespace FENRONIX
                 if (portDecode.sys_port.IsOpen)
                     return;
                 portDecode.sys_port.Open();
-                portDecode.send_cmd(0, null, 0);
+                portDecode.send_cmd((byte) CMDS.CMD_LINK, null, 0);
                 Thread.Sleep(500);
                 if (!_link)
                 {
@@ -667,7 +667,7 @@ namespace FENRONIX
                     MessageBoxImage.Warning) == MessageBoxResult.Cancel)
                 return;
             var arr = new byte[1];
-            portDecode.send_cmd(22, arr, 0);
+            portDecode.send_cmd((byte) CMDS.CMD_DEF_CAL, arr, 0);
         }
 
         private void GridBeginEdit(object sender, DataGridBeginningEditEventArgs e)
@@ -678,12 +678,12 @@ namespace FENRONIX
             var arr = new byte[100];
             arr[0] = num;
             arr[1] = 0;
-            portDecode.send_cmd(16, arr, 2);
+            portDecode.send_cmd((byte) CMDS.CMD_READrelatethr, arr, 2);
         }
 
         private void RemoveDarkCurrent_Click(object sender, RoutedEventArgs e)
         {
-            portDecode.send_cmd(10, null, 0);
+            portDecode.send_cmd((byte) CMDS.CMD_ZERO, null, 0);
         }
 
         private void SetAddr_Click(object sender, RoutedEventArgs e)
@@ -695,7 +695,7 @@ namespace FENRONIX
                 var val = short.Parse(SetAddr.Text);
                 byte old = portDecode.Dst_addr;
                 portDecode.Dst_addr = 255;
-                portDecode.send_cmd(20, BitConverter.GetBytes(val), 2);
+                portDecode.send_cmd((byte) CMDS.CMD_SET_ADDR, BitConverter.GetBytes(val), 2);
                 portDecode.Dst_addr = old;
             }
             catch (FormatException ex)
@@ -761,7 +761,7 @@ namespace FENRONIX
                         }
                     }
                     _setThr = true;
-                    portDecode.send_cmd(18, txBuff, 48);
+                    portDecode.send_cmd((byte) CMDS.CMD_SET_THR, txBuff, 48);
                     var time = 5000; //5000ms
                     while (_setThr && time > 0)
                     {
@@ -968,7 +968,7 @@ namespace FENRONIX
                 var num = int.Parse(tbWavelengthNumber.Text);
                 var arr = new byte[100];
                 arr[0] = (byte) num;
-                portDecode.send_cmd(27, arr, 1);
+                portDecode.send_cmd((byte) CMDS.CMD_SET_OPM_WAVE_NUM, arr, 1);
             }
             catch (FormatException ex)
             {
@@ -990,7 +990,7 @@ namespace FENRONIX
                 arr[1] = (byte) 0;
                 arr[2] = data[0];
                 arr[3] = data[1];
-                portDecode.send_cmd(28, arr, 4);
+                portDecode.send_cmd((byte) CMDS.CMD_SET_OPM_WAVE, arr, 4);
             }
             catch (FormatException ex)
             {
@@ -1006,7 +1006,7 @@ namespace FENRONIX
             {
                 var arr = new byte[100];
                 arr[0] = (byte) cboDeviceType.SelectedIndex;
-                portDecode.send_cmd(29, arr, 4);
+                portDecode.send_cmd((byte) CMDS.CMD_SET_OPM_TYPE, arr, 4);
             }
             catch (FormatException ex)
             {
@@ -1170,7 +1170,7 @@ namespace FENRONIX
                 arr[2] = Day;
                 arr[3] = Hour;
                 arr[4] = Minute;
-                portDecode.send_cmd(25, arr, 5);
+                portDecode.send_cmd((byte) CMDS.CMD_SET_TIME, arr, 5);
             }
             catch (Exception ex)
             {
@@ -1363,7 +1363,7 @@ namespace FENRONIX
                 }));
 
                 byte[] arrIndex = BitConverter.GetBytes(iReadHistoryIndex += 1);
-                portDecode.send_cmd(26, arrIndex, 2);
+                portDecode.send_cmd((byte) CMDS.CMD_UPDATE_OPM, arrIndex, 2);
                 
             }
             catch (Exception exp)
@@ -1388,12 +1388,12 @@ namespace FENRONIX
                 var arr = new byte[100];
                 arr[0] = _updataLimitNumber;
                 arr[1] = 0;
-                portDecode.send_cmd(14, arr, 2);
+                portDecode.send_cmd((byte) CMDS.CMD_READTHR, arr, 2);
             }
             else if (_uploadData)
             {
                 byte[] data = BitConverter.GetBytes(_upDataIndex);
-                portDecode.send_cmd(26, data, 2);
+                portDecode.send_cmd((byte) CMDS.CMD_UPDATE_OPM, data, 2);
             }
             else
             {
@@ -1403,7 +1403,7 @@ namespace FENRONIX
                 arr[0] = 0xff;
                 arr[1] = 0xff;
                 
-                    portDecode.send_cmd(1, arr, 2);
+                    portDecode.send_cmd((byte) CMDS.CMD_READ_dbm, arr, 2);
                 
 
             }
@@ -1414,7 +1414,7 @@ namespace FENRONIX
             dtData.Rows.Clear();
             iReadHistoryIndex = 0;
             byte[] arrIndex = BitConverter.GetBytes(iReadHistoryIndex);
-            portDecode.send_cmd(26, arrIndex, 2);
+            portDecode.send_cmd((byte) CMDS.CMD_UPDATE_OPM, arrIndex, 2);
         }
 
         private void SwitchWave_Click(object sender, RoutedEventArgs e)
@@ -1435,7 +1435,7 @@ namespace FENRONIX
                 var arr = new byte[100];
                 var index = cboCommonPower.SelectedIndex;
                 arr[0] = (byte)index;
-                portDecode.send_cmd(30, arr, 1);
+                portDecode.send_cmd((byte) CMDS.CMD_Change_OPM_WAVE, arr, 1);
             }
             catch (FormatException ex)
             {
@@ -1477,7 +1477,7 @@ namespace FENRONIX
             var arr = new byte[100];
             arr[0] = (byte) (Convert.ToInt32(val) - 1);
             arr[1] = (byte) ((Convert.ToInt32(val) - 1) >> 8);
-            portDecode.send_cmd(5, arr, 2);
+            portDecode.send_cmd((byte) CMDS.CMD_DEL, arr, 2);
 
             for (int i = 0; i < dtData.Rows.Count; i++)
             {
