@@ -342,10 +342,10 @@ namespace FENRONIX
 
         private void cmd_read_dbm(byte[] arg, byte addr)
         {
-            double wave1Value = Math.Round((double) BitConverter.ToSingle(arg, 2), 2);
-            double wave2Value = Math.Round((double) BitConverter.ToSingle(arg, 6), 2);
-            double wave3Value = Math.Round((double) BitConverter.ToSingle(arg, 10), 2);
-            double opmValue = Math.Round((double) BitConverter.ToSingle(arg, 14), 2);
+            double wave1Value = Math.Round(BitConverter.ToSingle(arg, 2), 2);
+            double wave2Value = Math.Round(BitConverter.ToSingle(arg, 6), 2);
+            double wave3Value = Math.Round(BitConverter.ToSingle(arg, 10), 2);
+            double opmValue = Math.Round(BitConverter.ToSingle(arg, 14), 2);
             short curValue = BitConverter.ToInt16(arg, 18);
             Dispatcher.Invoke(new Action(() =>
                 {
@@ -428,9 +428,9 @@ namespace FENRONIX
             else
             {
                 DateTime st = new DateTime(2000, 1, 1, 0, 0, 0);
-                dWave1Value = Math.Round((double) BitConverter.ToSingle(arg, 0), 1);
-                _val1490 = Math.Round((double) BitConverter.ToSingle(arg, 0 + 4), 1);
-                _val1550 = Math.Round((double) BitConverter.ToSingle(arg, 0 + 8), 1);
+                dWave1Value = Math.Round(BitConverter.ToSingle(arg, 0), 1);
+                _val1490 = Math.Round(BitConverter.ToSingle(arg, 0 + 4), 1);
+                _val1550 = Math.Round(BitConverter.ToSingle(arg, 0 + 8), 1);
                 int threadid = arg[0 + 12];
                 st = st.AddYears(arg[0 + 13]).AddMonths(arg[0 + 14] - 1).AddDays(arg[0 + 15] - 1)
                     .AddHours(arg[0 + 16]).AddMinutes(arg[0 + 17]);
@@ -458,11 +458,11 @@ namespace FENRONIX
                         threNum = threadid.ToString(); //记录阈值序号
                         threName = _thr[i, 11];
 
-                        if (dWave1Value >= Convert.ToDouble(waveP1Max) && dWave1Value < Convert.ToDouble(waveP1Min))
+                        if (dWave1Value >= waveP1Max && dWave1Value < waveP1Min)
                         {
                             bPass.Add(resPass);
                         }
-                        else if (dWave1Value >= Convert.ToDouble(waveU1Min) && dWave1Value <Convert.ToDouble(waveP1Max))
+                        else if (dWave1Value >= waveU1Min && dWave1Value <waveP1Max)
                         {
                             bPass.Add(resWarn);
                         }
@@ -472,11 +472,11 @@ namespace FENRONIX
                         }
 
 
-                        if (_val1490 >= Convert.ToDouble(waveP2Max) && _val1490 < Convert.ToDouble(waveP2Min))
+                        if (_val1490 >= waveP2Max && _val1490 < waveP2Min)
                         {
                             bPass.Add(resPass);
                         }
-                        else if (_val1490 >= Convert.ToDouble(waveU2Min) && _val1490 < Convert.ToDouble(waveP2Max))
+                        else if (_val1490 >= waveU2Min && _val1490 < waveP2Max)
                         {
                             bPass.Add(resWarn);
                         }
@@ -486,11 +486,11 @@ namespace FENRONIX
                         }
 
 
-                        if (_val1550 >= Convert.ToDouble(waveP3Max) && _val1550 < Convert.ToDouble(waveP3Min))
+                        if (_val1550 >= waveP3Max && _val1550 < waveP3Min)
                         {
                             bPass.Add(resPass);
                         }
-                        else if (_val1550 >= Convert.ToDouble(waveU3Min) && _val1550 < Convert.ToDouble(waveP3Max))
+                        else if (_val1550 >= waveU3Min && _val1550 < waveP3Max)
                         {
                             bPass.Add(resWarn);
                         }
@@ -500,18 +500,18 @@ namespace FENRONIX
                         }
 
 
-                        if (dWave1Value >= Convert.ToDouble(waveP1Max) && dWave1Value < Convert.ToDouble(waveP1Min) &&
-                            _val1490 >= Convert.ToDouble(waveP2Max) && _val1490 < Convert.ToDouble(waveP2Min) &&
-                            _val1550 >= Convert.ToDouble(waveP3Max) && _val1550 < Convert.ToDouble(waveP3Min))
+                        if (dWave1Value >= waveP1Max && dWave1Value < waveP1Min &&
+                            _val1490 >= waveP2Max && _val1490 < waveP2Min &&
+                            _val1550 >= waveP3Max && _val1550 < waveP3Min)
                         {
                             sRes = resPass;
                         }
-                        else if (dWave1Value >= Convert.ToDouble(waveU1Min) &&
-                                 dWave1Value < Convert.ToDouble(waveP1Max) &&
-                                 _val1490 >= Convert.ToDouble(waveU2Min) &&
-                                 _val1490 < Convert.ToDouble(waveP2Max) &&
-                                 _val1550 >= Convert.ToDouble(waveU3Min) &&
-                                 _val1550 < Convert.ToDouble(waveP3Max))
+                        else if (dWave1Value >= waveU1Min &&
+                                 dWave1Value < waveP1Max &&
+                                 _val1490 >= waveU2Min &&
+                                 _val1490 < waveP2Max &&
+                                 _val1550 >= waveU3Min &&
+                                 _val1550 < waveP3Max)
                         {
                             sRes = resWarn;
                         }
@@ -623,7 +623,7 @@ namespace FENRONIX
                 return;
             try
             {
-                portDecode.sys_port.PortName = (string) MySerialPorts.Text;
+                portDecode.sys_port.PortName = MySerialPorts.Text;
                 if (portDecode.sys_port.IsOpen)
                     return;
                 portDecode.sys_port.Open();
@@ -987,7 +987,7 @@ namespace FENRONIX
                 byte[] data = BitConverter.GetBytes(cal);
                 var arr = new byte[100];
                 arr[0] = (byte) waveNdex;
-                arr[1] = (byte) 0;
+                arr[1] = 0;
                 arr[2] = data[0];
                 arr[3] = data[1];
                 portDecode.send_cmd((byte) CMDS.CMD_SET_OPM_WAVE, arr, 4);

@@ -270,7 +270,7 @@ namespace FENRONIX
             }
             set
             {
-                Cmds[key] = (object)value;
+                Cmds[key] = value;
             }
         }
 
