@@ -429,12 +429,12 @@ namespace FENRONIX
             {
                 DateTime st = new DateTime(2000, 1, 1, 0, 0, 0);
                 dWave1Value = Math.Round(BitConverter.ToSingle(arg, 0), 1);
-                _val1490 = Math.Round(BitConverter.ToSingle(arg, 0 + 4), 1);
-                _val1550 = Math.Round(BitConverter.ToSingle(arg, 0 + 8), 1);
-                int threadid = arg[0 + 12];
-                st = st.AddYears(arg[0 + 13]).AddMonths(arg[0 + 14] - 1).AddDays(arg[0 + 15] - 1)
-                    .AddHours(arg[0 + 16]).AddMinutes(arg[0 + 17]);
-                string dataName = System.Text.Encoding.ASCII.GetString(arg, 0 + 19, 8);
+                _val1490 = Math.Round(BitConverter.ToSingle(arg, 4), 1);
+                _val1550 = Math.Round(BitConverter.ToSingle(arg, 8), 1);
+                int threadid = arg[12];
+                st = st.AddYears(arg[13]).AddMonths(arg[14] - 1).AddDays(arg[15] - 1)
+                    .AddHours(arg[16]).AddMinutes(arg[17]);
+                string dataName = System.Text.Encoding.ASCII.GetString(arg, 19, 8);
                 string threNum = null;
                 string sRes = null;
                 string threName = null;
