@@ -165,7 +165,7 @@ namespace FENRONIX
             Application.Current.Resources.MergedDictionaries[0] = new ResourceDictionary() { Source = new Uri(langfileName, UriKind.RelativeOrAbsolute) };
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void Zero_Click(object sender, RoutedEventArgs e)
         {
             portDecode.send_cmd((byte) CMDS.CMD_ZERO, null, 0);
         }
@@ -431,7 +431,7 @@ namespace FENRONIX
                 dWave1Value = Math.Round(BitConverter.ToSingle(arg, 0), 1);
                 _val1490 = Math.Round(BitConverter.ToSingle(arg, 4), 1);
                 _val1550 = Math.Round(BitConverter.ToSingle(arg, 8), 1);
-                int threadid = arg[12];
+                int threId = arg[12];
                 st = st.AddYears(arg[13]).AddMonths(arg[14] - 1).AddDays(arg[15] - 1)
                     .AddHours(arg[16]).AddMinutes(arg[17]);
                 string dataName = System.Text.Encoding.ASCII.GetString(arg, 19, 8);
@@ -453,9 +453,9 @@ namespace FENRONIX
                     var waveP3Min = Convert.ToDouble(_thr[i, 6], CultureInfo.InvariantCulture);
                     var waveP3Max = Convert.ToDouble(_thr[i, 7], CultureInfo.InvariantCulture);
                     var waveU3Min = Convert.ToDouble(_thr[i, 8], CultureInfo.InvariantCulture);
-                    if (threadid.ToString().Equals(sth))
+                    if (threId.ToString().Equals(sth))
                     {
-                        threNum = threadid.ToString(); //记录阈值序号
+                        threNum = threId.ToString(); //记录阈值序号
                         threName = _thr[i, 11];
 
                         if (dWave1Value >= waveP1Max && dWave1Value < waveP1Min)
@@ -714,10 +714,10 @@ namespace FENRONIX
 
         private void SetThreshold()
         {
-            MainWindow_Model of = null;
+            MainWindow_Model model = null;
             Dispatcher.Invoke(new Action(() =>
             {
-                of = DataContext as MainWindow_Model;
+                model = DataContext as MainWindow_Model;
                 gmainWindow.PrgressDn.Maximum = dtThre.Rows.Count;
                 gmainWindow.PrgressDn.Minimum = 0;
                 gmainWindow.PrgressDn.Value = 0;
@@ -782,7 +782,7 @@ namespace FENRONIX
             Dispatcher.Invoke(new Action(() =>
             {
                 System.Windows.MessageBox.Show(_setThr ? sSaveFail : msgSetSuccess, Caption);
-                of.ProgressScanValue = 0;
+                model.ProgressScanValue = 0;
                 gmainWindow.PrgressDn.Value = 0;
             }));
         }
@@ -1243,13 +1243,13 @@ namespace FENRONIX
         {
             try
             {
-                int iLevel = LvUpLoadData.Items.Count;
-                if (iLevel==0)
+                int iCount = LvUpLoadData.Items.Count;
+                if (iCount==0)
                 {
                     return;
                 }
 
-                System.Data.DataRowView[] list = new System.Data.DataRowView[iLevel];
+                System.Data.DataRowView[] list = new System.Data.DataRowView[iCount];
                 System.Data.DataTable dt1 = new System.Data.DataTable();
 
                 var filedStr = new System.Collections.Generic.List<string>();
@@ -1302,7 +1302,7 @@ namespace FENRONIX
                 }
 
                 foreach (var val in filedStr) dt1.Columns.Add(val);
-                for (int i = 0; i < iLevel; i++)
+                for (int i = 0; i < iCount; i++)
                 {
                     list[i] = LvUpLoadData.Items[i] as System.Data.DataRowView;
 
