@@ -45,10 +45,10 @@ namespace GALVAVO
         {
             if (string.IsNullOrEmpty(cellPos))
                 return;
-            char row = Convert.ToChar(cellPos.Substring(0, 1));
-            int cell = Convert.ToInt32(cellPos.Substring(1));
-            int intRow = row - 65;
-            sheet.GetRow(cell - 1).GetCell(intRow).SetCellValue(value);
+            char col = Convert.ToChar(cellPos.Substring(0, 1));
+            int row = Convert.ToInt32(cellPos.Substring(1));
+            int intCol = col - 65;
+            sheet.GetRow(row - 1).GetCell(intCol).SetCellValue(value);
         }
 
         /// <summary>
@@ -62,11 +62,11 @@ namespace GALVAVO
         {
             if (string.IsNullOrEmpty(cellPos))
                 return;
-            char row = Convert.ToChar(cellPos.Substring(0, 1));
-            int cell = Convert.ToInt32(cellPos.Substring(1));
+            char col = Convert.ToChar(cellPos.Substring(0, 1));
+            int row = Convert.ToInt32(cellPos.Substring(1));
 
-            int intRow = row - 65;
-            NPOI.SS.UserModel.ICell cellObj = sheet.GetRow(cell - 1).GetCell(intRow);
+            int intCol = col - 65;
+            NPOI.SS.UserModel.ICell cellObj = sheet.GetRow(row - 1).GetCell(intCol);
             cellObj.CellStyle = workbook.CreateCellStyle();
             NPOI.SS.UserModel.ICellStyle cellStyle = cellObj.CellStyle;
             NPOI.SS.UserModel.IFont cellFont = workbook.CreateFont();
@@ -85,12 +85,12 @@ namespace GALVAVO
         /// <returns></returns>
         private System.Collections.Generic.List<int> GetCellPos(string cell)
         {
-            char row = Convert.ToChar(cell.Substring(0, 1));
-            int cell1 = Convert.ToInt32(cell.Substring(1));
+            char col = Convert.ToChar(cell.Substring(0, 1));
+            int row = Convert.ToInt32(cell.Substring(1));
 
-            int intRow = row - 65;
+            int intCol = col - 65;
 
-            var Pos = new System.Collections.Generic.List<int>() { intRow, cell1 };
+            var Pos = new System.Collections.Generic.List<int>() { intCol, row };
 
             return Pos;
         }
@@ -218,17 +218,17 @@ namespace GALVAVO
                 }
             }
 
-            HSSFCellStyle cellStyle_2 = (HSSFCellStyle)workbook.CreateCellStyle();
-            cellStyle_2.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-            HSSFFont font_2 = (HSSFFont)workbook.CreateFont();
-            font_2.FontHeightInPoints = 11;
-            font_2.FontName = "Times New Roman";
+            HSSFCellStyle contentStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+            contentStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
+            HSSFFont contentFont = (HSSFFont)workbook.CreateFont();
+            contentFont.FontHeightInPoints = 11;
+            contentFont.FontName = "Times New Roman";
 
             HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
             cellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
             cellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
 
-            cellStyle_2.SetFont(font_2);
+            contentStyle.SetFont(contentFont);
 
             int rowIndex = 0;
             foreach (DataRow row in dtSource.Rows)
@@ -295,7 +295,7 @@ namespace GALVAVO
                 foreach (DataColumn column in dtSource.Columns)
                 {
                     HSSFCell newCell = (HSSFCell)dataRow.CreateCell(column.Ordinal);
-                    dataRow.GetCell(column.Ordinal).CellStyle = cellStyle_2;
+                    dataRow.GetCell(column.Ordinal).CellStyle = contentStyle;
 
                     string drValue = row[column].ToString();
 
