@@ -399,7 +399,6 @@ namespace FENRONIX
         {
             if (arg == null)
                 return;
-            string sCom = (selectRow).ToString("D02") + " OPM";
             if (arg[0] != (selectRow + 1))
                 return;
             selectRow = -1;
@@ -652,10 +651,10 @@ namespace FENRONIX
                 args.Handled = true;
                 var dgr = objsender as DataGridRow;
                 if (dgr != null)
+                {
                     selectRow = dgr.GetIndex();
-                var row = objsender as DataGridRow;
-                if (row != null)
-                    row.Focus();
+                    dgr.Focus();
+                }
             };
         }
 
@@ -735,8 +734,7 @@ namespace FENRONIX
                     int len = str.Length;
                     for (int k = 0; k < len; k++)
                     {
-                        char[] strchar = str.ToCharArray(); // 将字符串转换为字符数组
-                        txBuff[k + 2] = (byte) strchar[k];
+                        txBuff[k + 2] = (byte) str[k];
                     }
                     if (len < 10)
                     {
@@ -818,9 +816,8 @@ namespace FENRONIX
             var tb = sender as TextBox;
             if (tb != null && tb.Text == "")
                 return;
-            var box = sender as System.Windows.Controls.TextBox;
             byte dstAddr;
-            if (box != null && byte.TryParse(box.Text, out dstAddr)) portDecode.Dst_addr = dstAddr;
+            if (tb != null && byte.TryParse(tb.Text, out dstAddr)) portDecode.Dst_addr = dstAddr;
         }
 
         private void TimerInit(int timercnt)
@@ -1249,7 +1246,6 @@ namespace FENRONIX
                     return;
                 }
 
-                System.Data.DataRowView[] list = new System.Data.DataRowView[iCount];
                 System.Data.DataTable dt1 = new System.Data.DataTable();
 
                 var filedStr = new System.Collections.Generic.List<string>();
@@ -1304,9 +1300,7 @@ namespace FENRONIX
                 foreach (var val in filedStr) dt1.Columns.Add(val);
                 for (int i = 0; i < iCount; i++)
                 {
-                    list[i] = LvUpLoadData.Items[i] as System.Data.DataRowView;
-
-                    DataRowView dataRowView = list[i];
+                    DataRowView dataRowView = LvUpLoadData.Items[i] as System.Data.DataRowView;
                     if (dataRowView != null)
                     {
                         object[] arrayItems = dataRowView.Row.ItemArray;
