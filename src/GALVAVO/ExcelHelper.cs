@@ -137,14 +137,11 @@ namespace GALVAVO
 
         public static void SaveData(HSSFWorkbook workbook, string strFileName)
         {
-            using (MemoryStream ms = new MemoryStream())
+            using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))
             {
-                using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))
-                {
-                    workbook.Write(fs);
-                    fs.Close();
-                    fs.Dispose();
-                }
+                workbook.Write(fs);
+                fs.Close();
+                fs.Dispose();
             }
         }
 
@@ -224,10 +221,6 @@ namespace GALVAVO
             contentFont.FontHeightInPoints = 11;
             contentFont.FontName = "Times New Roman";
 
-            HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
-            cellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-            cellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
-
             contentStyle.SetFont(contentFont);
 
             int rowIndex = 0;
@@ -266,10 +259,6 @@ namespace GALVAVO
                         HSSFFont font = (HSSFFont)workbook.CreateFont();
                         font.FontHeightInPoints = 11;
                         font.Boldweight = 700;
-
-                        HSSFCellStyle columnCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
-                        columnCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Center;
-                        columnCellStyle.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
                         font.FontName = "Times New Roman";
                         headStyle.SetFont(font);
 
